@@ -98,7 +98,7 @@ internal static class Lancador
         using (ZipArchive zip = new ZipArchive(fluxo, ZipArchiveMode.Read))
         {
             int total = zip.Entries.Count;
-            int unidade = 0;
+            int feitas = 0;
             foreach (ZipArchiveEntry entrada in zip.Entries)
             {
                 string destino = Path.GetFullPath(Path.Combine(temp, entrada.FullName));
@@ -115,7 +115,7 @@ internal static class Lancador
                     Directory.CreateDirectory(Path.GetDirectoryName(destino));
                     entrada.ExtractToFile(destino, true);
                 }
-                progresso((++unidade) * 100 / total);
+                progresso((++feitas) * 100 / total);
             }
         }
         File.WriteAllText(Path.Combine(temp, MARCA), Assinatura);
